@@ -23,9 +23,13 @@ namespace USBDMXEnergyFixer.Tests
                 .Save(Path.Combine(key, "values.xml"));
         }
 
-        string? Read(string key, string name) => File.Exists(Path.Combine(key, "values.xml"))
-            ? XElement.Load(Path.Combine(key, "values.xml")).Elements().FirstOrDefault(v => (string?)v.Attribute("name") == name)?.Value
-            : null;
+        string? Read(string key, string name)
+        {
+            var file = Path.Combine(key, "values.xml");
+            return File.Exists(file)
+                ? XElement.Load(file).Elements().FirstOrDefault(v => (string?)v.Attribute("name") == name)?.Value
+                : null;
+        }
 
         void SetEnergy(string vidPid, string serial, int value) =>
             Write(Key(vidPid, serial, "device parameters"), "EnhancedPowerManagementEnabled", "int", value);
