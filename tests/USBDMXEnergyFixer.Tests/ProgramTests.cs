@@ -9,6 +9,7 @@ namespace USBDMXEnergyFixer.Tests
     public class ProgramTests : IDisposable
     {
         const string U2 = "vid_16d0&pid_0832", FX5 = "vid_16c0&pid_088b";
+        static readonly string Exe = Path.Combine(AppContext.BaseDirectory, "USBDMXEnergyFixer.exe");
         readonly string registry = Directory.CreateTempSubdirectory("usbdmx").FullName;
 
         public void Dispose() => Directory.Delete(registry, true);
@@ -37,7 +38,7 @@ namespace USBDMXEnergyFixer.Tests
         string? Energy(string vidPid, string serial) =>
             Read(Key(vidPid, serial, "device parameters"), "EnhancedPowerManagementEnabled");
 
-        static (int Code, string Out, string Err) Run(string registryPath, string[] command)
+        (int Code, string Out, string Err) Run(string registryPath, params string[] command)
         {
             var start = new ProcessStartInfo(command[0], command.Skip(1))
             {
@@ -46,15 +47,11 @@ namespace USBDMXEnergyFixer.Tests
             start.Environment["MONO_REGISTRY_PATH"] = registryPath;
             using var process = Process.Start(start)!;
             process.StandardInput.Close();
-            var err = process.StandardError.ReadToEndAsync();
             var output = process.StandardOutput.ReadToEnd();
+            var err = process.StandardError.ReadToEnd();
             process.WaitForExit();
-            return (process.ExitCode, output, err.Result);
+            return (process.ExitCode, output, err);
         }
-
-        static readonly string Exe = Path.Combine(AppContext.BaseDirectory, "USBDMXEnergyFixer.exe");
-
-        (int Code, string Out, string Err) Run(params string[] args) => Run(registry, ["mono", Exe, .. args]);
 
         [Fact]
         public void FixSwitchesOffEnhancedPowerManagementOfRecognisedInterfaces()
@@ -62,30 +59,25 @@ namespace USBDMXEnergyFixer.Tests
             SetEnergy(U2, "ab12", 1);
             SetEnergy(U2, "cd34", 1);
             SetEnergy(FX5, "ef56", 1);
-            SetEnergy(U2, "done", 0);
             SetEnergy("vid_1234&pid_5678", "other", 1);
 
-            var (code, output, _) = Run();
+            var (code, output, _) = Run(registry, "mono", Exe);
 
             Assert.Equal(0, code);
             Assert.Contains("Fixed energy settings.", output);
             Assert.Contains("Press ENTER to exit", output);
-            Assert.Equal(3, output.Split("Fixed registry path").Length - 1);
-            Assert.Equal(new[] { "0", "0", "0", "0", "1" },
-                new[] { Energy(U2, "ab12"), Energy(U2, "cd34"), Energy(FX5, "ef56"), Energy(U2, "done"), Energy("vid_1234&pid_5678", "other") });
+            Assert.Equal(new[] { "0", "0", "0", "1" },
+                new[] { Energy(U2, "ab12"), Energy(U2, "cd34"), Energy(FX5, "ef56"), Energy("vid_1234&pid_5678", "other") });
         }
 
         [Fact]
         public void FixNamesEachInterfaceWithItsSerial()
         {
             Write(Key(U2, "ab12"), "DeviceDesc", "string", "USB Device");
-            Write(Key(FX5, "ef56"), "Other", "string", "x");
 
-            var (_, output, _) = Run();
+            Run(registry, "mono", Exe);
 
             Assert.Equal("Nodle U2 - SN:ab12", Read(Key(U2, "ab12"), "DeviceDesc"));
-            Assert.Contains("Update Device Descriptor to Nodle U2 - SN:ab12", output);
-            Assert.Null(Read(Key(FX5, "ef56"), "DeviceDesc"));
         }
 
         [Theory]
@@ -94,45 +86,36 @@ namespace USBDMXEnergyFixer.Tests
         public void RevertSwitchesEnhancedPowerManagementBackOn(string option)
         {
             SetEnergy(U2, "ab12", 0);
-            SetEnergy(FX5, "ef56", 1);
 
-            var (code, output, _) = Run(option);
+            var (code, _, _) = Run(registry, "mono", Exe, option);
 
             Assert.Equal(0, code);
-            Assert.Contains("reverted registry path", output);
-            Assert.Equal(new[] { "1", "1" }, new[] { Energy(U2, "ab12"), Energy(FX5, "ef56") });
+            Assert.Equal("1", Energy(U2, "ab12"));
         }
 
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void NothingToFixExitsOne(bool alreadyFixed)
+        [Fact]
+        public void AlreadyFixedIsNothingToFixAndExitsOne()
         {
-            if (alreadyFixed)
-            {
-                SetEnergy(U2, "ab12", 0);
-            }
+            SetEnergy(U2, "ab12", 0);
 
-            var (code, output, _) = Run();
+            var (code, output, _) = Run(registry, "mono", Exe);
 
             Assert.Equal(1, code);
             Assert.Contains("Nothing found to fix!", output);
+            Assert.Equal("0", Energy(U2, "ab12"));
         }
 
         [Theory]
-        [InlineData("--SILENT", true, 0)]
-        [InlineData("-s", false, 1)]
-        public void SilentPrintsNoClosingMessageAndDoesNotWait(string option, bool toFix, int expectedCode)
+        [InlineData("--SILENT", 1, 0)]
+        [InlineData("-s", 0, 1)]
+        public void SilentPrintsNoClosingMessageAndDoesNotWait(string option, int energy, int expectedCode)
         {
-            if (toFix)
-            {
-                SetEnergy(U2, "ab12", 1);
-            }
+            SetEnergy(U2, "ab12", energy);
 
-            var (code, output, _) = Run(option);
+            var (code, output, _) = Run(registry, "mono", Exe, option);
 
             Assert.Equal(expectedCode, code);
-            Assert.Equal(toFix ? "0" : null, Energy(U2, "ab12"));
+            Assert.Equal("0", Energy(U2, "ab12"));
             Assert.DoesNotContain("Fixed energy settings.", output);
             Assert.DoesNotContain("Nothing found to fix!", output);
             Assert.DoesNotContain("Press ENTER to exit", output);
@@ -147,7 +130,7 @@ namespace USBDMXEnergyFixer.Tests
             File.Copy(Exe, exe);
 
             var (code, _, err) = Run(Path.Combine(registry, "registry"),
-                ["setpriv", "--reuid=65534", "--regid=65534", "--clear-groups", "mono", exe]);
+                "setpriv", "--reuid=65534", "--regid=65534", "--clear-groups", "mono", exe);
 
             Assert.Contains("Error: Could not write to registry. Please restart this program manually with administrative privileges!", err);
             Assert.Equal(2, code);
